@@ -284,6 +284,7 @@ namespace torneTec.MSI
             while (NativeMethods.ERROR_MORE_DATA == er)
             {
                 sbValueBuf.Capacity += 512;
+                cchValueBuf = sbValueBuf.Capacity;
                 er = MsiRecordGetString(hRecord, iField, sbValueBuf, ref cchValueBuf);
             }
 
@@ -313,6 +314,7 @@ namespace torneTec.MSI
             while (NativeMethods.ERROR_MORE_DATA == er)
             {
                 sbValueBuf.Capacity += 512;
+                cchValueBuf = sbValueBuf.Capacity;
                 er = MsiGetProductInfo(szProduct, szAttribute, sbValueBuf, ref cchValueBuf);
             }
 
