@@ -5,6 +5,7 @@
  * The database calls hand on to Debian's libmsi, read-only; a handle is the libmsi object itself.
  * The installer service is a plain stand-in: it copies no files, but keeps one record per installed
  * product, by ProductCode, under $HOME/.msistub, and writes what it did into the log file.
+ * A package that schedules a reboot ends with ERROR_SUCCESS_REBOOT_REQUIRED, as REBOOT=ReallySuppress asks.
  */
 #include <stdint.h>
 #include <stdio.h>
@@ -24,6 +25,7 @@
 #define ERROR_INSTALL_PACKAGE_INVALID 1620
 #define ERROR_FUNCTION_FAILED 1627
 #define ERROR_PRODUCT_VERSION 1638
+#define ERROR_SUCCESS_REBOOT_REQUIRED 3010
 #define INSTALLLOGATTRIBUTES_APPEND 1
 
 #define GROUP "Product"
@@ -217,6 +219,29 @@ static unsigned install(const char *package, const char *command_line, GKeyFile 
     return save(props, package, path);
 }
 
+/* Tells whether the query finds a row in the database. */
+static gboolean finds_row(LibmsiDatabase *db, const char *sql)
+{
+    LibmsiQuery *query = libmsi_query_new(db, sql, NULL);
+    LibmsiRecord *row = query && libmsi_query_execute(query, NULL, NULL) ? libmsi_query_fetch(query, NULL) : NULL;
+    gboolean found = row != NULL;
+
+    g_clear_object(&row);
+    g_clear_object(&query);
+    return found;
+}
+
+/* Tells whether the package's InstallExecuteSequence schedules a reboot; the stand-in never reboots. */
+static gboolean schedules_reboot(const char *package)
+{
+    LibmsiDatabase *db = libmsi_database_new(package, LIBMSI_DB_FLAGS_READONLY, NULL, NULL);
+    gboolean found = db && finds_row(db, "SELECT `Name` FROM `_Tables` WHERE `Name` = 'InstallExecuteSequence'") &&
+                     finds_row(db, "SELECT `Action` FROM `InstallExecuteSequence` WHERE `Action` = 'ScheduleReboot'");
+
+    g_clear_object(&db);
+    return found;
+}
+
 unsigned MsiInstallProduct(const WCHAR *package, const WCHAR *command_line)
 {
     g_autofree char *p = utf8(package), *c = utf8(command_line);
@@ -225,6 +250,8 @@ unsigned MsiInstallProduct(const WCHAR *package, const WCHAR *command_line)
     unsigned er = install(p, c, props, &action);
     FILE *log = log_file ? fopen(log_file, log_append ? "a" : "w") : NULL;
 
+    if (!er && schedules_reboot(p))
+        er = ERROR_SUCCESS_REBOOT_REQUIRED;
     if (log)
     {
         g_autofree char *code = g_key_file_get_string(props, GROUP, "ProductCode", NULL);
