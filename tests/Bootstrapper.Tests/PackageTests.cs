@@ -123,7 +123,7 @@ namespace torneTec.MSI.Tests
         }
 
         /// <summary>
-        /// An installed product can be repaired; a package that isn't there can't be installed.
+        /// An installed product can be repaired, also one that needs a reboot; a package that isn't there can't be installed.
         /// </summary>
         [Fact]
         public void RepairsPackage()
@@ -135,6 +135,14 @@ namespace torneTec.MSI.Tests
             package.Repair(log);
             Assert.Contains("Repair completed with status 0", File.ReadAllText(log));
             package.Uninstall(log);
+
+            // A package that schedules a reboot succeeds with ERROR_SUCCESS_REBOOT_REQUIRED under REBOOT=ReallySuppress.
+            this.ImportTable(package.Path, "InstallExecuteSequence", "Action\tCondition\tSequence\ns72\tS255\tI2\nInstallExecuteSequence\tAction\nScheduleReboot\t\t6600\n");
+            package.Install(log);
+            package.Repair(log);
+            Assert.Contains("Repair completed with status 3010", File.ReadAllText(log));
+            package.Uninstall(log);
+            Assert.Equal(string.Empty, package.ProductInfo.VersionString);
 
             MSIPackage missing = new MSIPackage(System.IO.Path.Combine(this.folder, "missing.msi"));
             Assert.Equal((uint)MSIException.ErrorInstallPackageOpenFailed, Assert.Throws<MSIException>(() => missing.Install(log)).ErrorCode);
@@ -149,16 +157,25 @@ namespace torneTec.MSI.Tests
         /// </summary>
         private MSIPackage MakePackage(string version, string manufacturer)
         {
-            string table = System.IO.Path.Combine(this.folder, "Property.idt");
             string path = System.IO.Path.Combine(this.folder, version + ".msi");
 
-            File.WriteAllText(table, "Property\tValue\ns72\tl0\nProperty\tProperty\nProductCode\t" + this.productCode +
+            this.ImportTable(path, "Property", "Property\tValue\ns72\tl0\nProperty\tProperty\nProductCode\t" + this.productCode +
                 "\nProductVersion\t" + version + "\nProductName\tTest Product\nManufacturer\t" + manufacturer + "\n");
+            return new MSIPackage(path);
+        }
+
+        /// <summary>
+        /// Imports a table, written as an .idt file, into the package at path; msibuild makes the package if it isn't there.
+        /// </summary>
+        private void ImportTable(string path, string name, string idt)
+        {
+            string table = System.IO.Path.Combine(this.folder, name + ".idt");
+
+            File.WriteAllText(table, idt);
             using (Process msibuild = Process.Start("msibuild", new[] { path, "-i", table }))
             {
                 msibuild.WaitForExit();
             }
-            return new MSIPackage(path);
         }
 
         #endregion

@@ -634,7 +634,7 @@ namespace torneTec.MSI
 
         private static void HandleError(string logFileName, uint errorCode)
         {
-            if ((uint)0 != errorCode)
+            if ((uint)0 != errorCode && NativeMethods.ERROR_SUCCESS_REBOOT_REQUIRED != errorCode && NativeMethods.ERROR_SUCCESS_REBOOT_INITIATED != errorCode)
             {
                 MSIException e = new MSIException(string.Format(torneTec.MSI.Properties.Resources.FailureMSI, MSIException.TranslateCode(errorCode), logFileName));
                 e.ErrorCode = errorCode;
