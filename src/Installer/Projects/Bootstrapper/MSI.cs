@@ -634,7 +634,7 @@ namespace torneTec.MSI
 
         private static void HandleError(string logFileName, uint errorCode)
         {
-            if ((uint)0 != errorCode && NativeMethods.ERROR_SUCCESS_REBOOT_REQUIRED != errorCode && NativeMethods.ERROR_SUCCESS_REBOOT_INITIATED != errorCode)
+            if (NativeMethods.ERROR_SUCCESS != errorCode && NativeMethods.ERROR_SUCCESS_REBOOT_REQUIRED != errorCode && NativeMethods.ERROR_SUCCESS_REBOOT_INITIATED != errorCode)
             {
                 MSIException e = new MSIException(string.Format(torneTec.MSI.Properties.Resources.FailureMSI, MSIException.TranslateCode(errorCode), logFileName));
                 e.ErrorCode = errorCode;
@@ -646,7 +646,7 @@ namespace torneTec.MSI
         {
             IntPtr ptr = System.IntPtr.Zero;
             NativeMethods.MsiSetInternalUI(NativeMethods.INSTALLUILEVEL.NONE, ref ptr);
-            NativeMethods.MsiEnableLog(4096, logFileName, 2);
+            NativeMethods.MsiEnableLog((uint)NativeMethods.INSTALLOGMODE.VERBOSE, logFileName, (uint)NativeMethods.INSTALLLOGATTRIBUTES.FLUSHEACHLINE);
         }
 
         /// <summary>
@@ -666,26 +666,26 @@ namespace torneTec.MSI
             // Open the MSI database in read only mode (no UI)
             uint er = NativeMethods.MsiOpenDatabase(this.packagePath, System.UIntPtr.Zero, out hDatabase);
 
-            if ((uint)0 == er)
+            if (NativeMethods.ERROR_SUCCESS == er)
             {
                 // Open a view on the Property table for the property we wish to read
                 string query = "SELECT * FROM Property WHERE Property = ?";
                 UIntPtr hParams = NativeMethods.MsiCreateRecord(1);
                 NativeMethods.MsiRecordSetString(hParams, 1, name);
                 er = NativeMethods.MsiDatabaseOpenView(hDatabase, query, out hView);
-                if ((uint)0 == er)
+                if (NativeMethods.ERROR_SUCCESS == er)
                 {
                     // Execute the query
                     er = NativeMethods.MsiViewExecute(hView, hParams);
 
-                    if ((uint)0 == er)
+                    if (NativeMethods.ERROR_SUCCESS == er)
                     {
                         // Get one record
                         er = NativeMethods.MsiViewFetch(hView, out hRecord);
-                        if ((uint)0 == er)
+                        if (NativeMethods.ERROR_SUCCESS == er)
                         {
                             er = NativeMethods.MsiRecordGetString(hRecord, 2, out ret);
-                            if ((uint)0 != er)
+                            if (NativeMethods.ERROR_SUCCESS != er)
                             {
                                 ret = string.Empty;
                             }
@@ -1390,7 +1390,7 @@ namespace torneTec.MSI
                     return "Invalid command line argument. Consult the Windows Installer SDK for detailed command line help.";
                 case MSIException.ErrorSuccessRebootRequired:
                     return "A restart is required to complete the install. This does not include installs where the ForceReboot action is run. Note that this error will not be available until future version of the installer.";
-                case 0:
+                case NativeMethods.ERROR_SUCCESS:
                     return "Success running installer";
 
                 default:
