@@ -58,7 +58,7 @@ namespace torneTec.MSI
     /// 
     /// Compare a<br></br>
     /// IF lvalue is greater than rvalue, return Greater<br></br>
-    /// IF lvalue is less than rvalue, return Smaller<br></br>
+    /// IF lvalue is less than rvalue, return Less<br></br>
     /// IF a is Equal, compare using b value<br></br>
     /// IF b is Equal, compare using c value<br></br>
     /// IF c is Equal, compare using d value<br></br>
@@ -218,7 +218,7 @@ namespace torneTec.MSI
         internal static extern uint MsiDatabaseCommit(UIntPtr hDatabase);
 
         [DllImport("msi.dll", CharSet = CharSet.Unicode)]
-        internal static extern uint MsiCloseHandle(UIntPtr hSummaryInfo);
+        internal static extern uint MsiCloseHandle(UIntPtr hAny);
 
         [DllImport("msi.dll", CharSet = CharSet.Unicode)]
         internal static extern uint MsiInstallProduct(string szPackagePath, string szCommandLine);
@@ -273,7 +273,7 @@ namespace torneTec.MSI
         /// <summary>
         /// Native access for MsiRecordGetString.
         /// </summary>
-        /// <param name="szValue">Contains the requested MSI record data.</param>
+        /// <param name="szValueBuf">Contains the requested MSI record data.</param>
         /// <returns>Returns ERROR_SUCCESS if the MSI information was retrieved or a MSI error code.</returns>
         internal static uint MsiRecordGetString(UIntPtr hRecord, uint iField, out string szValueBuf)
         {
@@ -303,7 +303,7 @@ namespace torneTec.MSI
         /// <summary>
         /// Native access for MsiGetProductInfo.
         /// </summary>
-        /// <param name="szValue">Contains the Product Info.</param>
+        /// <param name="szValueBuf">Contains the Product Info.</param>
         /// <returns>Returns ERROR_SUCCESS if the Product Info was retrieved or a MSI error code.</returns>
         internal static uint MsiGetProductInfo(string szProduct, string szAttribute, out string szValueBuf)
         {
