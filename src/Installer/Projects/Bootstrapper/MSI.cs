@@ -710,31 +710,25 @@ namespace torneTec.MSI
 
             string appData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
 
-            DirectoryInfo di = new DirectoryInfo(System.IO.Path.Combine(appData, "torneTec"));
-            if (false == di.Exists)
+            DirectoryInfo torneTecDir = new DirectoryInfo(System.IO.Path.Combine(appData, "torneTec"));
+            if (false == torneTecDir.Exists)
             {
-                di.Create();
+                torneTecDir.Create();
             }
 
-            DirectoryInfo di2 = new DirectoryInfo(System.IO.Path.Combine(appData, "torneTec"));
-            if (false == di2.Exists)
+            DirectoryInfo productDir = new DirectoryInfo(System.IO.Path.Combine(torneTecDir.FullName, pcode));
+            if (false == productDir.Exists)
             {
-                di2.Create();
+                productDir.Create();
             }
 
-            DirectoryInfo di3 = new DirectoryInfo(System.IO.Path.Combine(di2.FullName, pcode));
-            if (false == di3.Exists)
+            DirectoryInfo installerDir = new DirectoryInfo(System.IO.Path.Combine(productDir.FullName, "torneTecInstaller"));
+            if (false == installerDir.Exists)
             {
-                di3.Create();
+                installerDir.Create();
             }
 
-            DirectoryInfo di4 = new DirectoryInfo(System.IO.Path.Combine(di3.FullName, "torneTecInstaller"));
-            if (false == di4.Exists)
-            {
-                di4.Create();
-            }
-
-            return di3.FullName;
+            return productDir.FullName;
         }
 
         #endregion
